@@ -1,0 +1,14 @@
+using System.Windows;
+namespace VMGuardLauncher
+{
+    /// <summary>
+    /// Outcome recorded for each checked game file.
+    /// </summary>
+    internal enum Vm3FileHealth
+    {
+        Missing,
+        Verified,
+        Modified,
+        Redirected
+    }
+}
