@@ -7,7 +7,7 @@ namespace VMGuardLauncher
     internal enum Vm3FileHealth
     {
         Missing,
-        Verified,
+        Healthy,
         Modified,
         Redirected
     }
