@@ -13,7 +13,8 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // The per-user folders must exist, or GetFolderPath answers with an empty path.
+        Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
     }
