@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     private async Task PrepareProtectedPackageAsync(Vm3OwnedPackage selected)
     {
         SetActiveProtectedPackage(selected);
-        await _vm3Delivery.DownloadAsync(selected, Vm3Status.Text ?? "",
+        await _vm3Delivery.DownloadAsync(selected, _vm3SessionBearer ?? "",
             progress => UpdateModernDownload(selected, progress), default);
     }
 

@@ -207,6 +207,106 @@ internal sealed class Vm3ProtectedDelivery
     }
 
     /// <summary>
+    /// The whole install of one purchased package, stage by stage (VmGuardInstallHelp.Stage keys):
+    /// the entitlement is confirmed with the server, the ciphertext and the plaintext .scs are
+    /// downloaded and verified, the .scs and the product's company files go into the mod folder,
+    /// the plugin runtime into the game's plugins folder, and the receipt is written last. Every
+    /// stage is reported before it runs, so a failure can be explained with the last stage seen.
+    /// Collision installs its complete three-part set.
+    /// </summary>
+    internal async Task DownloadAsync(Vm3OwnedPackage package, string token, Action<Vm3DownloadProgress> progress, CancellationToken ct)
+    {
+        void Stage(string stage) => progress(new Vm3DownloadProgress(stage, 0, 0, 0));
+        Stage("verify_entitlement_and_product");
+        if (package is null || !Vm3ProtectionReview.ValidRelease(package)) throw new UnauthorizedAccessException("VMOD3_RELEASE_NOT_OWNED");
+        if (VmGameRouting.IsGameRunning(package.Game)) throw new InvalidOperationException("VMOD3_INSTALL_CLOSE_GAME_BEFORE_WRITING_PLUGIN");
+        string exe = GameExecutable(package.Game);
+        Vm3PaidReleaseCompatibilityGate.RequireCompatiblePaidRelease(package, exe);
+        var owned = await OwnedAsync(token, DeviceId, ct);
+        if (!owned.Any(x => Vm3ProtectionReview.ExactRelease(x, package))) throw new UnauthorizedAccessException("VMOD3_RELEASE_NOT_OWNED");
+        IReadOnlyList<Vm3OwnedPackage> parts = Vm3CollisionBundlePolicy.IsCollision(package)
+            ? Vm3CollisionBundlePolicy.RequireComplete(owned, package) : [package];
+
+        var ciphertexts = new List<string>();
+        foreach (var part in parts)
+        {
+            Stage("download_stream");
+            string cipher = await DownloadAuthorizedAsync(part, token, DeviceId, new StageProgress("download_stream", progress), ct);
+            Stage("verify_hash");
+            if (!VerifyCached(part, out string verified) || verified != cipher) throw new CryptographicException("VMOD3_CACHE_HASH_INVALID");
+            ciphertexts.Add(cipher);
+        }
+        if (parts.Count > 1 && !Vm3CollisionBundlePolicy.AllCached(parts)) throw new CryptographicException("VMOD3_COLLISION_BUNDLE_CACHE_INCOMPLETE");
+        foreach (var part in parts)
+        {
+            Stage("download_official_scs");
+            string source = Vm3SecurePhysicalPrecache.RestoreAuthorizedSource(part, DeviceId)
+                ?? await DownloadAuthorizedPhysicalFallbackAsync(part, token, DeviceId, ct);
+            try
+            {
+                Stage("install_permanent_scs");
+                if (VmGameRouting.IsGameRunning(part.Game)) throw new InvalidOperationException("VMOD3_INSTALL_GAME_STARTED_DURING_DOWNLOAD");
+                VmPermanentScsInstall.Install(part, source);
+            }
+            finally
+            {
+                if (!DeleteAuthorizedPhysicalTemp(part, source)) throw new IOException("VMOD3_PHYSICAL_TEMP_CLEANUP_FAILED");
+            }
+        }
+        if (Vm3CompanyBundle.Required(package) && !Vm3CompanyBundle.Verified(package) ||
+            Vm3SiderCompanyAddon.IsFr(package) && !Vm3SiderCompanyAddon.Verified(package))
+        {
+            Stage("download_company_bau");
+            string company = await Vm3CompanyBundle.DownloadAsync(token, DeviceId, package);
+            try
+            {
+                Stage("install_company_bau");
+                if (Vm3SiderCompanyAddon.IsFr(package)) Vm3SiderCompanyAddon.Install(package, null, company);
+                else Vm3CompanyBundle.Install(package, company);
+            }
+            finally { Vm3CompanyBundle.DeleteTemp(company); }
+        }
+        if (Vm3CegonhaCompanyAddon.Required(package))
+        {
+            Stage("install_company_cegonha");
+            Vm3CegonhaCompanyAddon.Install(package);
+        }
+        if (Vm3SiderCompanyAddon.Required(package) && !Vm3SiderCompanyAddon.Verified(package))
+        {
+            Stage("install_permanent_scs");
+            Vm3SiderCompanyAddon.Install(package);
+        }
+        Stage("install_native_plugin");
+        string plugin = VmProductPluginInstaller.EnsureInstalled(package.ProductId, package.Game, exe, true,
+            VmProductPluginInstaller.HasKnownMigrationSource(package.ProductId, package.Game, exe));
+        Stage("save_protected_install");
+        Vm3ActualInstallReceipt.SaveVerified(package, ciphertexts[0], exe, plugin);
+        progress(new Vm3DownloadProgress("save_protected_install", package.PackageSize, package.PackageSize, 0));
+    }
+
+    /// <summary>
+    /// The game's executable from the saved choice, else from Steam discovery.
+    /// </summary>
+    private static string GameExecutable(string game)
+    {
+        string? root;
+        try { root = VmInstallPathPreferences.SelectedGameRoot(game); }
+        catch (DirectoryNotFoundException) { root = null; }
+        root ??= VmGameRouting.DiscoverGameRoot(VmInstallPathPreferences.GameTitle(game), VmGameRouting.BinaryName(game))
+            ?? throw new FileNotFoundException("VMOD3_INSTALL_STEAM_GAME_NOT_FOUND");
+        string exe = Path.Combine(root, "bin", "win_x64", VmGameRouting.BinaryName(game));
+        return VmGameRouting.IsExactGameExecutable(exe, game) ? exe : throw new InvalidDataException("VMOD3_INSTALL_STEAM_GAME_INVALID");
+    }
+
+    /// <summary>
+    /// Download progress under the install stage's key.
+    /// </summary>
+    private sealed class StageProgress(string stage, Action<Vm3DownloadProgress> report) : IProgress<Vm3DownloadProgress>
+    {
+        public void Report(Vm3DownloadProgress value) => report(value with { Stage = stage });
+    }
+
+    /// <summary>
     /// Makes sure the verified package of this exact release is in the cache and returns the path
     /// that VerifyCached gives. Nothing is downloaded when the cache already verifies.
     /// </summary>

@@ -4,7 +4,7 @@ using VMGuardLauncher;
 
 namespace ZalmeFen.Tests;
 
-[Collection("loopback")]
+[Collection("user state")]
 public class DeliveryTests
 {
     private static readonly string Device = Vm3ProtectedDelivery.DeviceId;

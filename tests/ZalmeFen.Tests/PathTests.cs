@@ -2,6 +2,7 @@ using VMGuardLauncher;
 
 namespace ZalmeFen.Tests;
 
+[Collection("user state")]
 public class PathTests
 {
     private const string Ets = "Euro Truck Simulator 2";
