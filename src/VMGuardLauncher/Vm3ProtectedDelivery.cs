@@ -113,12 +113,14 @@ internal sealed class Vm3ProtectedDelivery
     /// The product and game pairs that have an approved release.
     /// </summary>
     internal static bool SupportedProductGame(string product, string artifact, string game) =>
-        CatalogHasUnambiguousGame(game, artifact) && product switch
-        {
-            "vm_loading" or "vm_loading_cegonha" or "vm_collision" => game is "ETS2" or "ATS",
-            "vm_sider" or "vm_cacamba" or "vm_constellation_dinamico" => game == "ETS2",
-            _ => false
-        };
+        CatalogHasUnambiguousGame(game, artifact) && SupportedProduct(product, game);
+
+    internal static bool SupportedProduct(string product, string game) => product switch
+    {
+        "vm_loading" or "vm_loading_cegonha" or "vm_collision" => game is "ETS2" or "ATS",
+        "vm_sider" or "vm_cacamba" or "vm_constellation_dinamico" => game == "ETS2",
+        _ => false
+    };
 
     /// <summary>
     /// Per-game folder under local application data for plaintext .scs files; never the mod folder.

@@ -54,6 +54,11 @@ internal static class VmEnglishCopy
     /// </summary>
     private static readonly KeyValuePair<string,string>[] Fragments=Exact.Where(p=>p.Key.Length>=10 && p.Key!=p.Value && !p.Key.Contains("http",StringComparison.OrdinalIgnoreCase)).OrderByDescending(p=>p.Key.Length).ToArray();
     /// <summary>
+    /// True when Translate would change the text, so a watcher translates exactly the texts that
+    /// have an English form and leaves the rest (and its own output) alone.
+    /// </summary>
+    internal static bool LooksPortuguese(string? text) => !string.IsNullOrEmpty(text) && Translate(text) != text;
+    /// <summary>
     /// Translation goes through three tiers in a fixed order. First the exact text is looked up,
     /// then the text with surrounding whitespace removed, and finally long fragments are replaced
     /// inside the text. Text that matches none of these is returned unchanged.

@@ -1,10 +1,20 @@
+using System.Diagnostics;
+
 namespace VMGuardLauncher;
 
 /// <summary>
-/// A protected game session started by the launcher.
+/// A game session started by the launcher: it follows the game's process from its start to its
+/// exit, so the window knows a session is running.
 /// </summary>
-internal sealed class WorkerProtectedSessionController
+internal sealed class WorkerProtectedSessionController(string game) : IDisposable
 {
+    internal string Game { get; } = game;
+
+    /// <summary>
+    /// The game's process once it has started; null before.
+    /// </summary>
+    internal Process? Ets2Process { get; private set; }
+
     /// <summary>
     /// The name the game sees for a protected package in its mod folder: "zz_vm3_" plus the
     /// artifact id in lower case, so it sorts after the user's own mods and only this launcher's
@@ -12,4 +22,21 @@ internal sealed class WorkerProtectedSessionController
     /// </summary>
     internal static string LogicalPresentationName(BriteRen.ModFile file) =>
         "zz_vm3_" + file.ArtifactId.ToLowerInvariant() + ".scs";
+
+    /// <summary>
+    /// Waits up to three minutes for Steam to start the game, then until the game exits.
+    /// </summary>
+    internal async Task WaitForGameExitAsync()
+    {
+        string name = Path.GetFileNameWithoutExtension(BriteRen.VmGameRouting.BinaryName(Game));
+        for (var deadline = DateTime.UtcNow.AddMinutes(3); Ets2Process is null && DateTime.UtcNow < deadline; await Task.Delay(1000))
+        {
+            var found = Process.GetProcessesByName(name);
+            Ets2Process = found.FirstOrDefault();
+            foreach (var other in found.Skip(1)) other.Dispose();
+        }
+        if (Ets2Process is not null) await Ets2Process.WaitForExitAsync();
+    }
+
+    public void Dispose() => Ets2Process?.Dispose();
 }

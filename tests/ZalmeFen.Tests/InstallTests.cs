@@ -73,13 +73,18 @@ public class RunningGameCollection { }
 [Collection("running game")]
 public class RunningGameTests
 {
-    [Fact]
-    public async Task AnInstallIsRefusedWhileItsGameRuns()
+    private static Process FakeAts()
     {
         var fake = Path.Combine(TestHome.NewDir(), "amtrucks");
         File.Copy("/bin/sleep", fake);
         File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        using var game = Process.Start(fake, "30");
+        return Process.Start(fake, "30");
+    }
+
+    [Fact]
+    public async Task AnInstallIsRefusedWhileItsGameRuns()
+    {
+        using var game = FakeAts();
         try
         {
             var package = new Vm3OwnedPackage { ProductId = "vm_loading", ArtifactId = "vm_loading_ats_run1", ReleaseId = "r1_ats", Game = "ATS", FileName = "vm_loading_ats_run1.vmod3", DownloadUrl = "/api/vmod3/download/vm_loading_ats_run1", PackageHash = new string('a', 64), PackageSize = 10, SourceHash = new string('b', 64), SourceSize = 10 };
@@ -90,6 +95,25 @@ public class RunningGameTests
             Assert.False(Vm3ProtectedDelivery.VerifyCached(package, out var cache));
             Assert.False(Directory.Exists(Path.GetDirectoryName(cache)));
         }
-        finally { game.Kill(); }
+        finally { game.Kill(); game.WaitForExit(); }
+    }
+
+    [Fact]
+    public void StartupRecoveryWaitsForTheGameToClose()
+    {
+        var modDir = Directory.CreateDirectory(Path.Combine(TestHome.NewDir(), "American Truck Simulator", "mod")).FullName;
+        var journal = new Vm3PresentationJournal(TestHome.NewDir());
+        var link = Path.Combine(modDir, "zz_vm3_running.scs");
+        File.CreateSymbolicLink(link, Path.Combine(TestHome.NewDir(), "mounted.scs"));
+        Directory.CreateDirectory(journal.Root);
+        File.WriteAllText(Path.Combine(journal.Root, "ATS_1.link"), link);
+        using var game = FakeAts();
+        try
+        {
+            Assert.Equal(0, Vm3StartupRecovery.RecoverForGame("ATS", modDir, journal));
+            Assert.NotNull(new FileInfo(link).LinkTarget);
+            Assert.Single(journal.Entries("ATS"));
+        }
+        finally { game.Kill(); game.WaitForExit(); }
     }
 }

@@ -1,0 +1,49 @@
+using VMGuardLauncher;
+
+namespace ZalmeFen.Tests;
+
+public class StartupTests
+{
+    [Fact]
+    public void StartupRecoveryRemovesOnlyJournalledLinks()
+    {
+        var modDir = Directory.CreateDirectory(Path.Combine(TestHome.NewDir(), "American Truck Simulator", "mod")).FullName;
+        var journal = new Vm3PresentationJournal(TestHome.NewDir());
+        var target = Path.Combine(TestHome.NewDir(), "mounted.scs");
+        File.WriteAllText(target, "protected view");
+        var link = Path.Combine(modDir, "zz_vm3_vm_loading_ats_a.scs");
+        File.CreateSymbolicLink(link, target);
+        var userFile = Path.Combine(modDir, "zz_vm3_vm_loading_ats_b.scs");
+        File.WriteAllText(userFile, "a regular file of the same kind of name");
+        var elsewhere = Path.Combine(TestHome.NewDir(), "zz_vm3_other.scs");
+        File.CreateSymbolicLink(elsewhere, target);
+        Directory.CreateDirectory(journal.Root);
+        File.WriteAllText(Path.Combine(journal.Root, "ATS_1.link"), link);
+        File.WriteAllText(Path.Combine(journal.Root, "ATS_2.link"), userFile);
+        File.WriteAllText(Path.Combine(journal.Root, "ATS_3.link"), elsewhere);
+
+        Assert.Equal(1, Vm3StartupRecovery.RecoverForGame("ATS", modDir, journal));
+        Assert.False(File.Exists(link) || new FileInfo(link).LinkTarget is not null);
+        Assert.True(File.Exists(userFile));
+        Assert.True(File.Exists(target));
+        Assert.True(new FileInfo(elsewhere).LinkTarget is not null);
+        Assert.Equal(new[] { Path.Combine(journal.Root, "ATS_3.link") }, journal.Entries("ATS"));
+
+        Assert.Equal(0, Vm3StartupRecovery.RecoverForGame("ATS", Path.Combine(modDir, "missing"), journal));
+        Assert.Throws<ArgumentException>(() => Vm3StartupRecovery.RecoverForGame("GTA", modDir, journal));
+    }
+
+    [Theory]
+    [InlineData("JOGAR", true)]
+    [InlineData("  Jogar\n", true)]
+    [InlineData("Sua biblioteca de mods: 3", true)]
+    [InlineData("PLAY", false)]
+    [InlineData("Conta 7", false)]
+    [InlineData("", false)]
+    [InlineData(null, false)]
+    public void LooksPortugueseAgreesWithTranslate(string? text, bool portuguese)
+    {
+        Assert.Equal(portuguese, VmEnglishCopy.LooksPortuguese(text));
+        Assert.Equal(portuguese, VmEnglishCopy.Translate(text) != (text ?? ""));
+    }
+}
