@@ -59,18 +59,18 @@ public partial class MainWindow
         foreach (var child in new UIElement[] { ModernText("PROTECAO DESTE COMPUTADOR (V2)", 12, true), ModernText("Confirme sua senha para vincular uma chave segura do Windows. A senha nao sera salva.", 11, false, "#D8B0D5"), stepUp, Row(enroll, transfer) })
             device.Children.Add(child);
         _modernConnectedPanel = new StackPanel();
-        foreach (var child in new UIElement[] { ModernText("✔  CONTA CONECTADA", 12, true, "#8AF6E8"), _modernAccountIdentity, _modernAccountCount, _modernAccountProducts, _nativeLogoutButton, ModernPanel(device, "#190B28", "#3B255C", 12, new Thickness(14)) })
+        foreach (var child in new UIElement[] { ModernAccentText("✔  CONTA CONECTADA", 12), _modernAccountIdentity, _modernAccountCount, _modernAccountProducts, _nativeLogoutButton, ModernPanel(device, "#190B28", "#3B255C", 12, new Thickness(14)) })
             _modernConnectedPanel.Children.Add(child);
         _nativeLoginStatus = ModernText("Entre com a conta usada na loja Ixlalin Mods.", 12, false, "#D8B0D5");
         _modernAccountStatus = ModernText("Entre na sua conta para ver seus mods.", 12, false, "#D8B0D5");
         var account = new StackPanel();
-        foreach (var child in new UIElement[] { ModernSplitTitle("Minha ", "conta", 24), _modernLoginForm, _modernConnectedPanel, _nativeLoginStatus, _modernAccountStatus })
+        foreach (var child in new UIElement[] { PageTitle("account"), _modernLoginForm, _modernConnectedPanel, _nativeLoginStatus, _modernAccountStatus })
             account.Children.Add(child);
         ContaBody.Children.Insert(0, ModernPanel(account, "#190B28", "#3B255C", 14, new Thickness(20)));
 
         // Games: where each game and its folders are, and its JOGAR button.
         _modernGamesStatus = ModernText("Escolha um mod abaixo para instalar ou jogar.", 12, false, "#D8B0D5");
-        JogosBody.Children.Insert(0, ModernSplitTitle("Meus ", "jogos", 24));
+        JogosBody.Children.Insert(0, PageTitle("games"));
         JogosBody.Children.Add(_modernGamesStatus);
         foreach (var game in new[] { "ETS2", "ATS" })
         {
@@ -109,7 +109,7 @@ public partial class MainWindow
         _modernDownloadPanel = ModernPanel(download, "#190B28", "#F330AD", 12, new Thickness(14));
         _modernDownloadPanel.Visibility = Visibility.Collapsed;
         _modernOwnedCards = new StackPanel();
-        ProdutosBody.Children.Insert(0, ModernSplitTitle("Meus ", "mods", 24));
+        ProdutosBody.Children.Insert(0, PageTitle("mods"));
         foreach (var child in new UIElement[] { _modernOwnedStatus, Row(_modernUpdateButton, _modernVerifyButton), _modernDownloadPanel, _modernOwnedCards, _modernVerifyReport, CreateModernMultiplayerPackPanel() })
             ProdutosBody.Children.Add(child);
 
@@ -127,14 +127,15 @@ public partial class MainWindow
         var prices = ModernButton("ATUALIZAR PREÇOS", "#270C36", "#FFFFFF", 34);
         prices.Click += async (_, _) => await RefreshShopPricesAsync();
         filters.Add(prices);
-        foreach (var child in new UIElement[] { Row(filters.ToArray()), _viceCityEndLabel, _blackFridayCountdown, ModernSplitTitle("Loja de ", "mods", 24) }.Reverse())
+        foreach (var child in new UIElement[] { Row(filters.ToArray()), _viceCityEndLabel, _blackFridayCountdown, PageTitle("shop") }.Reverse())
             LojaBody.Children.Insert(0, child);
 
         // Launcher updates.
         _modernLauncherUpdateButton = ModernButton("VERIFICAR UPDATE", "#270C36", "#FFFFFF", 40);
         _modernLauncherUpdateButton.HorizontalAlignment = HorizontalAlignment.Left;
         _modernLauncherUpdateButton.Click += async (_, _) => await ModernLauncherUpdateClickAsync();
-        _modernLauncherUpdateStatus = ModernText("v" + CurrentLauncherVersion.ToString(3), 12, false, "#D8B0D5");
+        _modernLauncherUpdateStatus = ModernText("", 12, false, "#D8B0D5");
+        AtualizacoesBody.Children.Insert(0, ModernSplitTitle("VM Guard ", "v" + CurrentLauncherVersion.ToString(3), 22));
         AtualizacoesBody.Children.Add(_modernLauncherUpdateButton);
         AtualizacoesBody.Children.Add(_modernLauncherUpdateStatus);
 
@@ -149,6 +150,13 @@ public partial class MainWindow
         RefreshModernLibrary();
         UpdateModernAccountView();
         RefreshModernStatus();
+    }
+
+    private static TextBlock PageTitle(string page)
+    {
+        var title = ModernText("", 24, true, "#F8F4FF", false);
+        ModernColorizePageTitle(title, page);
+        return title;
     }
 
     private static StackPanel Row(params UIElement[] children)

@@ -119,8 +119,8 @@ public partial class MainWindow
         if (Interlocked.CompareExchange(ref _vm3LaunchGate, 1, 0) != 0) return;
         try
         {
-            if (_vm3Busy || working || _vm3AuditBusy || _modernUpdateBusy || _vm3Session != null) return;
-            if (VmGameRouting.IsGameRunning(game)) { Vm3Status.Text = "Jogo já está aberto. Não inicia outra instância."; return; }
+            if (_vm3Session != null || VmGameRouting.IsGameRunning(game)) { Vm3Status.Text = "Jogo já está aberto. Não inicia outra instância."; return; }
+            if (_vm3Busy || working || _vm3AuditBusy || _modernUpdateBusy) { Vm3Status.Text = "Preparando seus mods. Mantenha o aplicativo aberto."; return; }
             if (!SafeNativeToken(_vm3SessionBearer) || !EnsureManualInstallPaths(game)) { Vm3Status.Text = "Entre na sua conta para acessar seus mods."; return; }
             await SyncOwnedVm3Async();
             if (!SafeNativeToken(_vm3SessionBearer)) return;
