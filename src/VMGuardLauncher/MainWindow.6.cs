@@ -92,7 +92,8 @@ public partial class MainWindow
 
     /// <summary>
     /// The only place that sets the session's bearer: the owned catalogue is fetched with the
-    /// official bearer, and only an answer makes that bearer the session's. A refusal by the server
+    /// official bearer (read within the store's 8-second bound), and only an answer makes that
+    /// bearer the session's. A refusal by the server
     /// clears the session and the remembered sign-in; other failures leave them as they are.
     /// Callers may be async void, so nothing is thrown.
     /// </summary>
@@ -102,7 +103,7 @@ public partial class MainWindow
         _vm3Busy = true;
         try
         {
-            var bearer = await GetOfficialVm3BearerAsync();
+            var bearer = await GetBoundedStoreBearerAsync(Dispatcher, GetOfficialVm3BearerAsync);
             if (!SafeNativeToken(bearer))
             {
                 _vm3SessionBearer = null;
