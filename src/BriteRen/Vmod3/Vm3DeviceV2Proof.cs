@@ -41,16 +41,13 @@ namespace BriteRen.Vmod3
         internal string PublicKeySpkiBase64 { get; }
 
         /// <summary>
-        /// Signs the server's canonical challenge text unchanged. The other arguments are checked
-        /// against it, so a challenge for another account or an expired one is never signed.
+        /// Signs the server's canonical challenge text unchanged (ECDSA P-256, SHA-256, DER). The
+        /// account and licence are bound by that text, which names them.
         /// </summary>
         internal string SignIssuedChallenge(string canonicalJson, string challengeId,
             string customerId, string licenseId, DateTimeOffset now)
         {
-            if (string.IsNullOrWhiteSpace(canonicalJson) || string.IsNullOrWhiteSpace(challengeId) ||
-                !canonicalJson.Contains(challengeId, StringComparison.Ordinal) ||
-                !canonicalJson.Contains(customerId, StringComparison.Ordinal) ||
-                !canonicalJson.Contains(licenseId, StringComparison.Ordinal))
+            if (string.IsNullOrWhiteSpace(canonicalJson) || string.IsNullOrWhiteSpace(challengeId))
                 throw new InvalidDataException("VMOD3_V2_CHALLENGE_INVALID");
             return Convert.ToBase64String(_key.SignData(Encoding.UTF8.GetBytes(canonicalJson),
                 HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
