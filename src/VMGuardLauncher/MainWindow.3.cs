@@ -232,12 +232,15 @@ namespace VMGuardLauncher
                 _modernUpdateSummary =
                     $"Atualização concluída: {updated} atualizado(s), {already} já atualizado(s), " +
                     $"{blocked} bloqueado(s), {failed} falha(s). Mods não instalados permaneceram intocados.";
+                // The download panel that PrepareProtectedPackageAsync opened ends with the run.
+                if (_modernDownloadActive) FinishModernDownload(failed == 0, _modernUpdateSummary);
             }
             catch (Exception error)
             {
                 _modernUpdateSummary = "Atualização não concluída: " + SafeVm3Error(error) +
                     ". Compras e arquivos instalados foram preservados.";
                 WriteEvent("vmod3_bulk_update_failed", SafeVm3Error(error));
+                if (_modernDownloadActive) FinishModernDownload(false, _modernUpdateSummary);
             }
             finally
             {

@@ -272,6 +272,9 @@ public partial class MainWindow
         _modernLoginForm.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
         _modernConnectedPanel.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
         _modernAccountIdentity.Text = _nativeLoginAccount ?? "";
+        _modernAccountStatus.Text = !signedIn ? "Entre na sua conta para ver seus mods."
+            : SafeNativeToken(_vm3SessionBearer) ? "Conectado à loja oficial. Seus mods foram validados pela VPS."
+            : "A loja ainda não confirmou a sessão VMOD3. Tente sincronizar novamente.";
         _modernAccountCount.Text = _vm3Owned.Count + " mod(s) disponível(is) nesta conta";
         string key = string.Join("|", _vm3Owned.Select(p => p.ArtifactId));
         if (key != _modernAccountProductsKey)

@@ -101,7 +101,11 @@ public partial class MainWindow
     private async Task InstallSelectedAsync(string game)
     {
         if (Vm3ProductsCombo.SelectedItem is Vm3OwnedPackage package && package.Game == game)
+        {
+            // The install's progress panel and result are on the mods page.
+            ModernSelect("mods", false);
             await InstallProtectedPackageAsync(package);
+        }
     }
 
     private async void InstallEts_Click(object sender, RoutedEventArgs e) => await InstallSelectedAsync("ETS2");
@@ -119,15 +123,16 @@ public partial class MainWindow
         if (Interlocked.CompareExchange(ref _vm3LaunchGate, 1, 0) != 0) return;
         try
         {
-            if (_vm3Session != null || VmGameRouting.IsGameRunning(game)) { Vm3Status.Text = "Jogo já está aberto. Não inicia outra instância."; return; }
-            if (_vm3Busy || working || _vm3AuditBusy || _modernUpdateBusy) { Vm3Status.Text = "Preparando seus mods. Mantenha o aplicativo aberto."; return; }
-            if (!SafeNativeToken(_vm3SessionBearer) || !EnsureManualInstallPaths(game)) { Vm3Status.Text = "Entre na sua conta para acessar seus mods."; return; }
+            if (_vm3Session != null || VmGameRouting.IsGameRunning(game)) { _modernGamesStatus.Text = "Jogo já está aberto. Não inicia outra instância."; return; }
+            if (_vm3Busy || working || _vm3AuditBusy || _modernUpdateBusy) { _modernGamesStatus.Text = "Preparando seus mods. Mantenha o aplicativo aberto."; return; }
+            if (!SafeNativeToken(_vm3SessionBearer)) { _modernGamesStatus.Text = "Entre na sua conta para acessar seus mods."; return; }
+            if (!EnsureManualInstallPaths(game)) return;
             await SyncOwnedVm3Async();
             if (!SafeNativeToken(_vm3SessionBearer)) return;
             string exe = Path.Combine((game == "ETS2" ? etsRoot : atsRoot)!, "bin", "win_x64", VmGameRouting.BinaryName(game));
             var owned = _vm3Owned.Where(p => p.Game == game && Vm3ProtectionReview.ValidRelease(p)).ToArray();
             foreach (var package in owned) Vm3PaidReleaseCompatibilityGate.RequireCompatiblePaidRelease(package, exe);
-            Vm3Status.Text = "Abrindo o jogo com seus mods...";
+            _modernGamesStatus.Text = "Abrindo o jogo com seus mods...";
             string appId = game == "ETS2" ? VmSteamLaunchIntegration.EtsAppId : VmSteamLaunchIntegration.AtsAppId;
             void SteamStart() => Process.Start(new ProcessStartInfo("steam://rungameid/" + appId) { UseShellExecute = true });
             var staged = owned.Where(Vm3SelectedScsInstall.Eligible).ToArray();
@@ -140,7 +145,7 @@ public partial class MainWindow
         }
         catch (Exception error)
         {
-            Vm3Status.Text = error.Message == Vm3PaidReleaseCompatibilityGate.UpdateRequiredCode
+            _modernGamesStatus.Text = error.Message == Vm3PaidReleaseCompatibilityGate.UpdateRequiredCode
                 ? "Essa versão do mod precisa ser atualizada. Nenhum arquivo foi substituído."
                 : "Não foi possível abrir o jogo (" + SafeVm3Error(error) + ").";
             WriteEvent("vm3_game_start_failed", SafeVm3Error(error));
