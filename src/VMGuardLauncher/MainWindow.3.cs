@@ -459,11 +459,6 @@ namespace VMGuardLauncher
                 {
                 }
                 SetNativeLoginState("Conta restaurada com segurança. Biblioteca sincronizada.");
-                if (_modernAccountStatus != null)
-                {
-                    _modernAccountStatus.Text =
-                        "Conectado à loja oficial. Seus mods foram validados pela VPS.";
-                }
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException ||
                                        ex is System.ComponentModel.Win32Exception ||
