@@ -40,6 +40,13 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         _ => ""
     };
     /// <summary>
+    /// The names Stage may have moved for a journalled game and product: ATS collision archives
+    /// come from the artifact table, every other product from OldNames.
+    /// </summary>
+    private static IEnumerable<string> JournalledNames(Record record) => record.Game == "ATS" && record.Product == "vm_collision"
+        ? new[] { VMGuardLauncher.Vm3CollisionBundlePolicy.AtsHighline, VMGuardLauncher.Vm3CollisionBundlePolicy.AtsGuerra, VMGuardLauncher.Vm3CollisionBundlePolicy.AtsEditScania }.Select(AtsLegacyName)
+        : OldNames(record.Product);
+    /// <summary>
     /// Accepts a file only when both size and SHA-256 match either the approved release itself or a
     /// fixed legacy build listed per game, product and minimum release version.
     /// </summary>
@@ -194,7 +201,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
                 if (!ExistsPlainFile(source)) throw new IOException("VMOD3_LEGACY_COMMIT_MEMBER_MISSING");
                 var record = System.Text.Json.JsonSerializer.Deserialize<Record>(File.ReadAllText(source));
                 // 17_179_869_184 is 16 GiB, the size ceiling for a member record.
-                if (record == null || record.BatchId != batch || !OldNames(record.Product).Contains(Path.GetFileName(record.Original), StringComparer.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(record.Backup)), _root, StringComparison.OrdinalIgnoreCase) || !record.Backup.EndsWith(".scs.legacy", StringComparison.OrdinalIgnoreCase) || record.Size <= 0 || record.Size > 17_179_869_184L || record.Hash.Length != 64 || !record.Hash.All(Uri.IsHexDigit)) throw new InvalidDataException("VMOD3_LEGACY_COMMIT_MEMBER_INVALID");
+                if (record == null || record.BatchId != batch || !JournalledNames(record).Contains(Path.GetFileName(record.Original), StringComparer.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(record.Backup)), _root, StringComparison.OrdinalIgnoreCase) || !record.Backup.EndsWith(".scs.legacy", StringComparison.OrdinalIgnoreCase) || record.Size <= 0 || record.Size > 17_179_869_184L || record.Hash.Length != 64 || !record.Hash.All(Uri.IsHexDigit)) throw new InvalidDataException("VMOD3_LEGACY_COMMIT_MEMBER_INVALID");
                 resolved.Add((pending, record));
             }
             // Each intent belongs to a single mod folder; batches for other folders are skipped,
@@ -231,7 +238,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
             var record = System.Text.Json.JsonSerializer.Deserialize<Record>(File.ReadAllText(file));
             // Committed records and records for other mod folders are not this call's to restore.
             if (record == null || record.Committed || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(record.Original)), Path.GetFullPath(modDirectory).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) continue;
-            if (!OldNames(record.Product).Contains(Path.GetFileName(record.Original), StringComparer.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(record.Backup)), _root, StringComparison.OrdinalIgnoreCase) || !record.Backup.EndsWith(".scs.legacy", StringComparison.OrdinalIgnoreCase) || record.Size <= 0 || record.Hash.Length != 64) throw new InvalidDataException("VMOD3_LEGACY_JOURNAL_INVALID");
+            if (!JournalledNames(record).Contains(Path.GetFileName(record.Original), StringComparer.OrdinalIgnoreCase) || !string.Equals(Path.GetDirectoryName(Path.GetFullPath(record.Backup)), _root, StringComparison.OrdinalIgnoreCase) || !record.Backup.EndsWith(".scs.legacy", StringComparison.OrdinalIgnoreCase) || record.Size <= 0 || record.Hash.Length != 64) throw new InvalidDataException("VMOD3_LEGACY_JOURNAL_INVALID");
             RestoreExact(record);
             File.Delete(file);
         }

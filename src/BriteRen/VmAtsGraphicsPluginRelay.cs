@@ -140,10 +140,11 @@ internal sealed class VmAtsGraphicsPluginRelay : IDisposable
                     var parent = System.IO.Path.GetDirectoryName(target)!;
                     if (!System.IO.Directory.Exists(parent))
                     {
+                        // Every missing level is recorded, outermost first, and only those, so
+                        // Dispose removes each folder created here and never one that existed.
+                        var at = relay.createdDirectories.Count;
+                        for (var dir = parent; !System.IO.Directory.Exists(dir); dir = System.IO.Path.GetDirectoryName(dir)!) relay.createdDirectories.Insert(at, dir);
                         System.IO.Directory.CreateDirectory(parent);
-                        // Only directories created here are recorded, so Dispose never removes
-                        // folders that already existed.
-                        relay.createdDirectories.Add(parent);
                     }
                     if ((System.IO.File.GetAttributes(parent) & System.IO.FileAttributes.ReparsePoint) != 0)
                     {

@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using BriteRen;
 using VMGuardLauncher;
 
 namespace ZalmeFen.Tests;
@@ -31,6 +34,35 @@ public class StartupTests
 
         Assert.Equal(0, Vm3StartupRecovery.RecoverForGame("ATS", Path.Combine(modDir, "missing"), journal));
         Assert.Throws<ArgumentException>(() => Vm3StartupRecovery.RecoverForGame("GTA", modDir, journal));
+    }
+
+    /// <summary>
+    /// A crash after the ATS collision legacy archive (a name only the artifact table knows) was
+    /// moved: a bare pending journal is rolled back, one named by a commit intent is committed.
+    /// </summary>
+    [Fact]
+    public void LegacyRecoveryFinishesTheAtsCollisionArchive()
+    {
+        (string ModDir, string Root, string Pending) Staged(string batch)
+        {
+            var (modDir, root) = (TestHome.NewDir(), TestHome.NewDir());
+            var backup = Path.Combine(root, "ATS_vm_collision_" + Guid.NewGuid().ToString("N") + ".scs.legacy");
+            File.WriteAllText(backup, "legacy collision archive");
+            var bytes = File.ReadAllBytes(backup);
+            File.WriteAllText(backup + ".pending.json", JsonSerializer.Serialize(new { Original = Path.Combine(modDir, "EDITSCANIA.scs"), Backup = backup, Hash = Convert.ToHexString(SHA256.HashData(bytes)), Size = bytes.LongLength, Game = "ATS", Product = "vm_collision", Committed = false, BatchId = batch }));
+            return (modDir, root, backup + ".pending.json");
+        }
+        var rolledBack = Staged(new string('a', 32));
+        using (var tx = new Vm3LegacyMigrationTransaction(rolledBack.Root)) tx.RecoverPending(rolledBack.ModDir);
+        Assert.Equal("legacy collision archive", File.ReadAllText(Path.Combine(rolledBack.ModDir, "EDITSCANIA.scs")));
+        Assert.False(File.Exists(rolledBack.Pending));
+
+        var batch = new string('b', 32);
+        var committed = Staged(batch);
+        File.WriteAllText(Path.Combine(committed.Root, "vm3_batch_" + batch + ".commit-intent.json"), JsonSerializer.Serialize(new[] { Path.GetFileName(committed.Pending) }));
+        using (var tx = new Vm3LegacyMigrationTransaction(committed.Root)) tx.RecoverPending(committed.ModDir);
+        Assert.False(File.Exists(Path.Combine(committed.ModDir, "EDITSCANIA.scs")));
+        Assert.Equal(new[] { committed.Pending[..^".pending.json".Length] + ".committed.json" }, Directory.GetFiles(committed.Root, "*.json"));
     }
 
     [Theory]
