@@ -106,7 +106,7 @@ public partial class MainWindow
         var ticket = Guid.NewGuid().ToString("N"); var result = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         void handler(object? _, CoreWebView2WebMessageReceivedEventArgs msg)
         {
-            try { using var doc = JsonDocument.Parse(msg.WebMessageAsJson); if (doc.RootElement.TryGetProperty("vmguard_request", out var value) && value.GetString() == ticket) result.TrySetResult(msg.WebMessageAsJson); }
+            try { using var doc = JsonDocument.Parse(msg.WebMessageAsJson); if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("vmguard_request", out var value) && value.ValueKind == JsonValueKind.String && value.GetString() == ticket) result.TrySetResult(msg.WebMessageAsJson); }
             catch (JsonException) { /* Ignore unrelated host messages. */ }
         }
         StoreWeb.CoreWebView2.WebMessageReceived += handler;

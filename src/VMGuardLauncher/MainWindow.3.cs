@@ -366,15 +366,15 @@ namespace VMGuardLauncher
 
         private async Task NativeLogoutAsync()
         {
-            // Precache is cancelled first, so an in-flight install download sees the session
-            // change.
-            StopPhysicalPrecache();
             var wasBusy = _vm3Session != null || working || _vm3Busy || _nativeRememberRestoreBusy || _vm3NativeAuthenticating || _vm3DeviceEnrollmentInProgress || Volatile.Read(ref _vm3LaunchGate) != 0;
             if (wasBusy)
             {
                 SetNativeLoginState("Feche ETS2/ATS ou aguarde a sincronização antes de sair.");
                 return;
             }
+            // Precache is cancelled only once logout goes ahead, so a refused logout leaves a
+            // running install download alone.
+            StopPhysicalPrecache();
 
             var previousBearer = _vm3NativeBearer;
             // The saved session is deleted before any in-memory state changes. If deletion fails,

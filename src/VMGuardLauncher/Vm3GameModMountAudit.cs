@@ -39,7 +39,7 @@ internal static class Vm3GameModMountAudit
                     && Regex.IsMatch(line, $@"\bpackage_name:\s*{Regex.Escape(name)}\s*(?:,|\))", RegexOptions.IgnoreCase))
                     mounted.Add(name);
                 if (line.Contains("[hashfs]", StringComparison.OrdinalIgnoreCase)
-                    && line.Contains(name + ".scs: Created", StringComparison.OrdinalIgnoreCase))
+                    && Regex.IsMatch(line, $@"(?:^|[\s/\\]){Regex.Escape(name)}\.scs: Created", RegexOptions.IgnoreCase))
                     created.Add(name);
             }
         }
@@ -60,7 +60,9 @@ internal static class Vm3GameModMountAudit
                 || info.LastWriteTimeUtc < gameStartedUtc.AddSeconds(-5)
                 || (info.Attributes & FileAttributes.ReparsePoint) != 0)
                 return Result.Pending;
-            return Inspect(File.ReadLines(info.FullName), expectedScsNames);
+            // The running game keeps its log open for writing, so the read shares write access.
+            using var reader = new StreamReader(new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            return Inspect(reader.ReadToEnd().Split(["\r\n", "\r", "\n"], StringSplitOptions.None), expectedScsNames);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

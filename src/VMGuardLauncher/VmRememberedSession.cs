@@ -23,7 +23,7 @@ internal static class VmRememberedSession
         string pending = FilePath(directory) + ".pending_" + Guid.NewGuid().ToString("N");
         // Writing to a unique pending file and then moving it in means a crash never leaves a
         // half-written session file.
-        try { protectedData = Dpapi.Protect(plain); using var file = new FileStream(pending, FileMode.CreateNew, FileAccess.Write, FileShare.None); file.Write(protectedData); file.Flush(true); File.Move(pending, FilePath(directory), true); }
+        try { protectedData = Dpapi.Protect(plain); using (var file = new FileStream(pending, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { file.Write(protectedData); file.Flush(true); } File.Move(pending, FilePath(directory), true); }
         finally { CryptographicOperations.ZeroMemory(plain); if (protectedData is not null) CryptographicOperations.ZeroMemory(protectedData); if (File.Exists(pending)) File.Delete(pending); }
     }
     internal static bool TryRestore(string directory, string currentDeviceId, out string account, out string token)

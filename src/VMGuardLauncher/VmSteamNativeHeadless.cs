@@ -327,7 +327,8 @@ internal static partial class VmSteamNativeHeadless
                 Log(game, "VMG_DIRECT_PHYSICAL_AUTHORIZED_SCS_IN_MOD");
             }
         }
-        finally { foreach (var item in entries) if (originals.TryGetValue(item.ArtifactId, out var source) && !Vm3ProtectedDelivery.DeleteAuthorizedPhysicalTemp(item, source)) throw new IOException("VMG_DIRECT_PHYSICAL_TEMP_CLEANUP_FAILED"); }
+        // Every fetched source is deleted before a failure to delete one is reported.
+        finally { if (entries.Count(item => originals.TryGetValue(item.ArtifactId, out var source) && !Vm3ProtectedDelivery.DeleteAuthorizedPhysicalTemp(item, source)) > 0) throw new IOException("VMG_DIRECT_PHYSICAL_TEMP_CLEANUP_FAILED"); }
         // The game must not already be running before it is started here; the same check appears
         // on the plaintext path.
         if (BriteRen.VmGameRouting.IsGameRunning(game)) throw new InvalidOperationException("VMG_DIRECT_PHYSICAL_GAME_STARTED_PREMATURELY");
