@@ -16,7 +16,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         public string BatchId { get; set; } = "";
     }
     private readonly string _root;
-    private readonly List<(string Record, Record Data)> _staged = new();
+    private readonly List<(string Journal, Record Record)> _staged = new();
     private readonly string _batchId = Guid.NewGuid().ToString("N");
     private bool _committed;
     private bool _disposed;
@@ -55,7 +55,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         if (size == release.Size && string.Equals(hash, release.Sha256, StringComparison.OrdinalIgnoreCase)) return true;
         if (game == "ATS" && release.ProductId == "vm_collision")
             return VMGuardLauncher.Vm3CollisionBundlePolicy.IsOfficialNativeComponent(release) && name.Equals(AtsLegacyName(release.ArtifactId), StringComparison.OrdinalIgnoreCase) && size == release.Size && string.Equals(hash, release.Sha256, StringComparison.OrdinalIgnoreCase);
-        if ((game == "ETS2" || game == "ATS") && release.ProductId == "vm_loading_cegonha" && name.Equals("CegonhaDinamica1.0.scs", StringComparison.OrdinalIgnoreCase) && Version.TryParse(release.Version, out var docaAccepted) && docaAccepted >= new Version(1, 0, 1) && size == 197791063L && string.Equals(hash, "F48D16B21F879B588F6F8DFD79BBF0A90DF067EA07B9BB8CCA754BDE5A1679F4", StringComparison.OrdinalIgnoreCase)) return true;
+        if ((game == "ETS2" || game == "ATS") && release.ProductId == "vm_loading_cegonha" && name.Equals("CegonhaDinamica1.0.scs", StringComparison.OrdinalIgnoreCase) && Version.TryParse(release.Version, out var dinamicaVersion) && dinamicaVersion >= new Version(1, 0, 1) && size == 197791063L && string.Equals(hash, "F48D16B21F879B588F6F8DFD79BBF0A90DF067EA07B9BB8CCA754BDE5A1679F4", StringComparison.OrdinalIgnoreCase)) return true;
         if (game == "ETS2" && release.ProductId == "vm_loading_cegonha" && Version.TryParse(release.Version, out var legacyVersion) && legacyVersion >= new Version(1, 0, 3))
         {
             if (name.Equals("VM_CEGONHA_CABOS_V193.scs", StringComparison.OrdinalIgnoreCase)) return size == 262344063L && hash.Equals("610E66CCE1152FBAE82EDE515E6C0BB910BD8DC0DBAC9E7D04FC5DB9B84E16AD", StringComparison.OrdinalIgnoreCase);
@@ -190,10 +190,10 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
             var members = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(intent));
             if (members == null || members.Length == 0 || members.Length > 64 || members.Distinct(StringComparer.OrdinalIgnoreCase).Count() != members.Length) throw new InvalidDataException("VMOD3_LEGACY_COMMIT_MEMBERS_INVALID");
             var resolved = new List<(string Journal, Record Record)>();
-            foreach (var name2 in members)
+            foreach (var member in members)
             {
-                if (string.IsNullOrEmpty(name2) || Path.GetFileName(name2) != name2 || !name2.EndsWith(".pending.json", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("VMOD3_LEGACY_COMMIT_MEMBER_PATH_INVALID");
-                var pending = Path.Combine(_root, name2);
+                if (string.IsNullOrEmpty(member) || Path.GetFileName(member) != member || !member.EndsWith(".pending.json", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("VMOD3_LEGACY_COMMIT_MEMBER_PATH_INVALID");
+                var pending = Path.Combine(_root, member);
                 var committed = CommittedJournalPath(pending);
                 // A member may already have its committed journal from a partial earlier pass, so
                 // that file is preferred over the pending one.
@@ -233,7 +233,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         {
             // Journals staged by this transaction are live work, not leftovers, and must not be
             // rolled back mid-batch.
-            if (_staged.Any(x => string.Equals(x.Record, file, StringComparison.OrdinalIgnoreCase))) continue;
+            if (_staged.Any(x => string.Equals(x.Journal, file, StringComparison.OrdinalIgnoreCase))) continue;
             if (!ExistsPlainFile(file)) throw new IOException("VMOD3_LEGACY_JOURNAL_LINKED");
             var record = System.Text.Json.JsonSerializer.Deserialize<Record>(File.ReadAllText(file));
             // Committed records and records for other mod folders are not this call's to restore.
@@ -306,7 +306,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         if (_disposed || _committed) throw new InvalidOperationException("VMOD3_LEGACY_TX_CLOSED");
         foreach (var item in _staged)
         {
-            var record = item.Data;
+            var record = item.Record;
             if (!ExistsPlainFile(record.Backup) || new FileInfo(record.Backup).Length != record.Size || !string.Equals(Hash(record.Backup), record.Hash, StringComparison.OrdinalIgnoreCase) || File.Exists(record.Original))
                 throw new IOException("VMOD3_LEGACY_COMMIT_INTEGRITY_FAILED");
         }
@@ -315,7 +315,7 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
             _committed = true;
             return;
         }
-        var journals = _staged.Select(x => Path.GetFileName(x.Record)).ToArray();
+        var journals = _staged.Select(x => Path.GetFileName(x.Journal)).ToArray();
         var intent = BatchCommitIntent;
         var temp = intent + ".new-" + Guid.NewGuid().ToString("N");
         try
@@ -329,10 +329,8 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         _committed = true;
         foreach (var item in _staged)
         {
-            var pending = item.Record;
-            var record = item.Data;
             // The pending journal is deleted only after the committed journal has been written.
-            CompleteCommittedJournal(pending, record);
+            CompleteCommittedJournal(item.Journal, item.Record);
         }
         File.Delete(intent);
     }
@@ -349,8 +347,8 @@ internal sealed class Vm3LegacyMigrationTransaction : IDisposable
         Exception? failure = null;
         for (var i = _staged.Count - 1; i >= 0; i--)
         {
-            var pending = _staged[i].Record;
-            var record = _staged[i].Data;
+            var pending = _staged[i].Journal;
+            var record = _staged[i].Record;
             try
             {
                 RestoreExact(record);
