@@ -108,14 +108,14 @@ namespace BriteRen.Vmod3
             // Looks for a game tag in the artifact id, either between underscores or at the end.
             // For example, "pack_ats_v1" is tagged ATS and "pack_ets2" is tagged ETS2.
             string normalized = file.ArtifactId.ToLowerInvariant();
-            string? fileGame = normalized.Contains("_ats_", StringComparison.Ordinal)
+            string? atsTag = normalized.Contains("_ats_", StringComparison.Ordinal)
                 || normalized.EndsWith("_ats", StringComparison.Ordinal) ? "ATS" : null;
-            string? childGame = normalized.Contains("_ets2_", StringComparison.Ordinal)
+            string? ets2Tag = normalized.Contains("_ets2_", StringComparison.Ordinal)
                 || normalized.EndsWith("_ets2", StringComparison.Ordinal) ? "ETS2" : null;
             // An id with no game tag is accepted for either game. Any tag that is present must
             // equal the chosen game, so an id tagged with both games is rejected for both.
-            return (fileGame == null && childGame == null) ||
-                ((fileGame == null || fileGame == game) && (childGame == null || childGame == game));
+            return (atsTag == null && ets2Tag == null) ||
+                ((atsTag == null || atsTag == game) && (ets2Tag == null || ets2Tag == game));
         }
     }
 }
