@@ -21,7 +21,7 @@ internal static class VmProductPluginInstaller {
  /// <summary>
  /// File sets exist only for ETS2. Any other game, or an unlisted product, gets an empty array.
  /// </summary>
- private static Plugin[] NewProductPair(string product,string game){
+ private static Plugin[] NewProductFiles(string product,string game){
   if(game!="ETS2")return Array.Empty<Plugin>();
   if(product=="vm_loading")return new[]{new Plugin("vit_bau_runtime12.dll","VM.Loading.Runtime12.ETS2.V532.APPROVED","C567A82C3F3AA9AC5110261EBDE46967DA9020094A0244D0F2B77B82392B94DF",351744),new Plugin("ixlalin_bau_cargas.dll","VM.Update.Bau.Cargas","02E166EDE4DBD44DCA3D07BB2C0724CF4841A5C988B068169B3B3E06F6A3D2D5",437760),new Plugin("ixlalin_bau_cargas.ini","VM.Update.Bau.CargasIni","9C5B92064BA673942CC503EEF5DE1284AD32D5677856ABB747C5C1A235D5CA95",28)};
   if(product=="vm_sider")return new[]{new Plugin("ixlalin_sider_cargas.dll","VM.Update.Sider.Cargas","932942CAA271156C8AF3AC151B702DC20F6939A261447697B07E821FC67292DC",217088),new Plugin("ixlalin_sider_cargas.ini","VM.Update.Sider.CargasIni","9D7CB90E6A7C7D7772863227EA94D0C54B9A68E5072125578FC06A5B1FA63468",187)};
@@ -30,15 +30,15 @@ internal static class VmProductPluginInstaller {
   if(product=="vm_constellation_dinamico")return new[]{new Plugin("ixlalin_constellation_cargas.dll","VM.Update.Constellation.Cargas","53116D3F388DEF4DC509F8F453368E55051C1B4EFB5683BC97F8D628F0302816",887620),new Plugin("ixlalin_constellation_cargas.ini","VM.Update.Constellation.Ini","2221F3424798C3FA68BE630FCCDDF0368E9E957558B7F2921AD714A97108E69F",109)};
   return Array.Empty<Plugin>();
  }
- private static void AssertNewProductPair(string product,string game,string exe){
+ private static void AssertNewProductFiles(string product,string game,string exe){
   if(game!="ETS2"||!VmGameRouting.IsExactGameExecutable(exe,game))throw new UnauthorizedAccessException("VMOD3_NEW_PRODUCT_GAME_INVALID");
   // Length below 2 also covers the empty array returned for products or games outside the table.
-  var pair=NewProductPair(product,game);if(pair.Length<2)throw new InvalidDataException("VMOD3_NEW_PRODUCT_UNSUPPORTED");
+  var files=NewProductFiles(product,game);if(files.Length<2)throw new InvalidDataException("VMOD3_NEW_PRODUCT_UNSUPPORTED");
   var plugins=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(exe))!,"plugins");
   if(!Directory.Exists(plugins)||(File.GetAttributes(plugins)&FileAttributes.ReparsePoint)!=0)throw new UnauthorizedAccessException("VMOD3_NEW_PRODUCT_PLUGIN_DIR_INVALID");
   // Each file in the set must exist as a real file with the exact size and SHA-256. The size check
   // runs first so most wrong files are rejected without hashing.
-  foreach(var p in pair){var file=Path.Combine(plugins,p.FileName);if(!File.Exists(file)||(File.GetAttributes(file)&FileAttributes.ReparsePoint)!=0||new FileInfo(file).LinkTarget!=null||new FileInfo(file).Length!=p.Size||!HashFile(file).Equals(p.Sha256,StringComparison.OrdinalIgnoreCase))throw new CryptographicException("VMOD3_NEW_PRODUCT_RUNTIME_SHA_MISMATCH");}
+  foreach(var p in files){var file=Path.Combine(plugins,p.FileName);if(!File.Exists(file)||(File.GetAttributes(file)&FileAttributes.ReparsePoint)!=0||new FileInfo(file).LinkTarget!=null||new FileInfo(file).Length!=p.Size||!HashFile(file).Equals(p.Sha256,StringComparison.OrdinalIgnoreCase))throw new CryptographicException("VMOD3_NEW_PRODUCT_RUNTIME_SHA_MISMATCH");}
  }
  private static Plugin Descriptor(string product,string game){
   // Only these products have a single-file descriptor. An unknown product or game gives null.
@@ -95,7 +95,7 @@ internal static class VmProductPluginInstaller {
   if((game!="ETS2"&&game!="ATS")||!VmGameRouting.IsExactGameExecutable(gameExecutable,game))throw new UnauthorizedAccessException("VMOD3_RUNTIME_GAME_IDENTITY_INVALID");
   // These combinations are checked as a whole file set. Any other combination falls through to the
   // single-file descriptor check.
-  if(product=="vm_sider"||product=="vm_cacamba"||product=="vm_constellation_dinamico"||(product=="vm_loading_cegonha"&&game=="ETS2")||(product=="vm_loading"&&game=="ETS2")){AssertNewProductPair(product,game,gameExecutable);return;}
+  if(product=="vm_sider"||product=="vm_cacamba"||product=="vm_constellation_dinamico"||(product=="vm_loading_cegonha"&&game=="ETS2")||(product=="vm_loading"&&game=="ETS2")){AssertNewProductFiles(product,game,gameExecutable);return;}
   var f=Descriptor(product,game);
   if(f==null)throw new UnauthorizedAccessException("VMOD3_RUNTIME_PRODUCT_NOT_SUPPORTED");
   string path=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins");
@@ -221,7 +221,7 @@ internal static class VmProductPluginInstaller {
   // A product with no descriptor for this game is an error only if the product requires a plugin.
   // Otherwise an empty string means there is nothing to install.
   if(f==null){if(RequiresPlugin(product))throw new InvalidDataException("DLL comercial não homologada para este jogo");return"";}
-  var resDiag=System.Reflection.Assembly.GetExecutingAssembly();
+  var assembly=System.Reflection.Assembly.GetExecutingAssembly();
   // The folder is created if missing and rejected if it is redirected or misnamed.
   var pluginDir=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins");VerifyOfficialPluginsFolder(pluginDir,true);
   var target=Path.Combine(pluginDir,f.FileName);
@@ -237,7 +237,7 @@ internal static class VmProductPluginInstaller {
    throw new InvalidDataException("VMOD3_NATIVE_PLUGIN_VERSION_CONFLICT");
   // The embedded resource is checked for both size and SHA-256 before anything is written to the
   // plugins folder. A bad launcher build therefore fails without touching the disk.
-  using(var source=resDiag.GetManifestResourceStream(f.Resource)){
+  using(var source=assembly.GetManifestResourceStream(f.Resource)){
   if(source==null||source.Length!=f.Size)throw new CryptographicException("DLL oficial não está embutida na versão do launcher");
   // This turns the 64-character hex digest into 32 bytes, taking two characters per byte. For
   // example, "C5" becomes 0xC5.
@@ -263,7 +263,7 @@ internal static class VmProductPluginInstaller {
   bool hadOriginal=File.Exists(target);
   // The finally block removes any leftover staging file, whether the install succeeded or failed.
   try{
-   using(var s=resDiag.GetManifestResourceStream(f.Resource))using(var o=new FileStream(staging,FileMode.CreateNew,FileAccess.Write,FileShare.None)){if(s==null)throw new CryptographicException("Recurso nativo oficial ausente");s.CopyTo(o,65536);o.Flush(true);}
+   using(var s=assembly.GetManifestResourceStream(f.Resource))using(var o=new FileStream(staging,FileMode.CreateNew,FileAccess.Write,FileShare.None)){if(s==null)throw new CryptographicException("Recurso nativo oficial ausente");s.CopyTo(o,65536);o.Flush(true);}
    if(new FileInfo(staging).Length!=f.Size||!string.Equals(HashFile(staging),f.Sha256,StringComparison.OrdinalIgnoreCase))throw new CryptographicException("DLL nativa adulterada no staging");
    // The original is hashed before it is copied. When the user approved a specific hash, the file
    // must still have that hash now.
@@ -292,15 +292,15 @@ internal static class VmProductPluginInstaller {
    if(_disposed||_committed)throw new InvalidOperationException("VMOD3_NATIVE_TRANSACTION_ALREADY_CLOSED");if(!authorized)throw new UnauthorizedAccessException("VMOD3_NATIVE_TRANSACTION_NOT_AUTHORIZED");
    if(!VmGameRouting.IsExactGameExecutable(gameExecutable,game))throw new InvalidDataException("VMOD3_NATIVE_GAME_IDENTITY_MISMATCH");
    VmProductPluginInstaller.VerifyOfficialPluginsFolder(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins"),true);
-   var productPair=VmProductPluginInstaller.NewProductPair(product,game);
-   if(productPair.Length>=2){
+   var productFiles=VmProductPluginInstaller.NewProductFiles(product,game);
+   if(productFiles.Length>=2){
     // The old cegonha runtime is quarantined first, with a recorded change, and then the folder is
     // checked for duplicates before any new file is written.
     if(product=="vm_loading_cegonha"&&game=="ETS2"){QuarantineLegacyCegonha(gameExecutable);VmProductPluginInstaller.AssertNoDuplicateCegonhaPlugins(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins"));}
-    foreach(var file in productPair)EnsureNewPinnedFile(file,gameExecutable);
+    foreach(var file in productFiles)EnsureNewPinnedFile(file,gameExecutable);
     // The whole set is verified again after writing. The returned path is the first file in the
     // set.
-    VmProductPluginInstaller.AssertNewProductPair(product,game,gameExecutable);return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins",productPair[0].FileName);
+    VmProductPluginInstaller.AssertNewProductFiles(product,game,gameExecutable);return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(gameExecutable))!,"plugins",productFiles[0].FileName);
    }
    // Without a descriptor, EnsureInstalled decides whether that is an error. Nothing is recorded
    // for rollback.
