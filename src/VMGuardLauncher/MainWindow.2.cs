@@ -149,19 +149,19 @@ public partial class MainWindow
             var paidSkus = Array.Empty<string>();
             if (root.TryGetProperty("owned_skus", out var owned) && owned.ValueKind == JsonValueKind.Array) paidSkus = owned.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString() ?? "").ToArray();
             ApplyShopEntitlements(paidSkus);
-            var extreme = paidSkus.Contains(Sku, StringComparer.OrdinalIgnoreCase);
+            var cegonha = paidSkus.Contains(Sku, StringComparer.OrdinalIgnoreCase);
             var loading = paidSkus.Contains("vm_loading", StringComparer.OrdinalIgnoreCase);
             var collision = paidSkus.Contains("vm_collision", StringComparer.OrdinalIgnoreCase);
-            ShopOwned.Text = "Seus direitos: Cegonha " + (extreme ? "LIBERADA" : "não liberada") + " | Baú " + (loading ? "LIBERADO" : "não liberado") + " | Collision " + (collision ? "LIBERADO" : "não liberado");
-            ShopStatus.Text = extreme ? "Compra confirmada na VPS. Conferindo a ativação neste computador." : "Escolha um produto e conclua o pagamento. O acesso só será liberado após aprovação.";
+            ShopOwned.Text = "Seus direitos: Cegonha " + (cegonha ? "LIBERADA" : "não liberada") + " | Baú " + (loading ? "LIBERADO" : "não liberado") + " | Collision " + (collision ? "LIBERADO" : "não liberado");
+            ShopStatus.Text = cegonha ? "Compra confirmada na VPS. Conferindo a ativação neste computador." : "Escolha um produto e conclua o pagamento. O acesso só será liberado após aprovação.";
             // Activation starts only when this PC is not yet authorised and no activation is
             // running. The key must start with "VM-" and be at most 32 characters.
-            if (extreme && !authorized && !working && root.TryGetProperty("cegonha_license_key", out var key) && key.ValueKind == JsonValueKind.String)
+            if (cegonha && !authorized && !working && root.TryGetProperty("cegonha_license_key", out var key) && key.ValueKind == JsonValueKind.String)
             {
                 var value = key.GetString() ?? "";
                 if (value.StartsWith("VM-", StringComparison.Ordinal) && value.Length <= 32) await ActivateShopLicenseAsync(value);
             }
-            if (extreme && authorized) { EtsInstallState.Text = "Compra confirmada na VPS. Sincronize a biblioteca protegida."; AtsInstallState.Text = "Compra confirmada na VPS. Pacote ATS VMOD3 sujeito a homologação."; }
+            if (cegonha && authorized) { EtsInstallState.Text = "Compra confirmada na VPS. Sincronize a biblioteca protegida."; AtsInstallState.Text = "Compra confirmada na VPS. Pacote ATS VMOD3 sujeito a homologação."; }
         }
         catch (Exception ex) { ShopStatus.Text = "Não foi possível sincronizar agora (" + ex.GetType().Name + "). Tente novamente."; }
         finally { _syncingShop = false; SyncButton.IsEnabled = true; }
@@ -222,7 +222,7 @@ public partial class MainWindow
         try
         {
             var policy = RequiredQaPath("VMG_V12_POLICY_PATH_QA");
-            var source_path = RequiredQaPath("VMG_V12_SOURCE_PATH_QA");
+            var sourcePath = RequiredQaPath("VMG_V12_SOURCE_PATH_QA");
             var shell = RequiredQaPath("VMG_V12_SHELL_PATH_QA");
             // 32 random bytes give a 64 character lowercase hex session id, which the pipe
             // response must echo.
@@ -240,7 +240,7 @@ public partial class MainWindow
                 ["device_signature_b64"] = "pending",
                 ["receipt_signature_b64"] = receipt.Signature,
                 ["policy_path"] = policy,
-                ["source_path"] = source_path,
+                ["source_path"] = sourcePath,
                 ["shell_path"] = shell,
                 ["expected_regions"] = Environment.GetEnvironmentVariable("VMG_V12_EXPECTED_REGIONS_QA") ?? "153"
             };
@@ -295,7 +295,7 @@ public partial class MainWindow
                 Vm3Status.Text = "Sincronização ou ativação protegida em andamento. Aguarde a conclusão antes de fechar.";
                 return;
             }
-            var process = _vm3Session?.Ets2Process;
+            var process = _vm3Session?.GameProcess;
             if (process != null)
             {
                 try

@@ -203,9 +203,9 @@ public partial class MainWindow : Window
             // are listed in the text report only.
             foreach (var item in audit.packageState)
                 if (_modernPackageHealth.TryGetValue(item.Key, out var row)) row.Text = item.Value;
-            string modern = "VERIFICAÇÃO VMOD3 (somente leitura)\n" + online + "\n" + string.Join("\n", audit.Item1) + $"\nPacotes válidos: {audit.ready} • ausentes/incompatíveis: {audit.absent} • erro de integridade/caminho: {audit.failed}" +
+            string report = "VERIFICAÇÃO VMOD3 (somente leitura)\n" + online + "\n" + string.Join("\n", audit.lines) + $"\nPacotes válidos: {audit.ready} • ausentes/incompatíveis: {audit.absent} • erro de integridade/caminho: {audit.failed}" +
                 "\nAssinatura e montagem do conteúdo: verificadas pelo Worker somente na ativação real.";
-            if (_modernVerifyReport is not null) _modernVerifyReport.Text = modern;
+            if (_modernVerifyReport is not null) _modernVerifyReport.Text = report;
             Vm3Status.Text = revoked ? "Sessão revogada pela VPS. Faça login novamente." : "Diagnóstico de proteção concluído. Confira os detalhes em Meus mods.";
             if (revoked) RefreshModernLibrary();
             // The logged outcome is "session_revoked" first, then "review" if any failure was

@@ -42,7 +42,7 @@ namespace VMGuardLauncher
             stack.Children.Add(new Border { Height = 7 });
             _modernMpDownloadStatus = ModernText("Login required. Saves the .scs file to Downloads. ETS2 only.", 11, false, "#C7BBDB", true);
             stack.Children.Add(_modernMpDownloadStatus);
-            var panel = (FrameworkElement)ModernPanel(stack, "#172035", "#365777", 15, new Thickness(18));
+            var panel = ModernPanel(stack, "#172035", "#365777", 15, new Thickness(18));
             panel.Margin = new Thickness(0, 0, 0, 14);
             return panel;
         }
@@ -76,16 +76,15 @@ namespace VMGuardLauncher
                 // file is created; a missing Content-Length is allowed, so the byte count in the
                 // copy loop is still the real size check.
                 if (response.Content.Headers.ContentLength is long declared && declared != ModernMpSize) throw new InvalidDataException("Pack size mismatch. Download stopped.");
-                string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                Directory.CreateDirectory(downloads);
-                string target = Path.Combine(downloads, "PackMultiplayerZenmeRex.scs");
+                Directory.CreateDirectory(Downloads);
+                string target = Path.Combine(Downloads, "PackMultiplayerZenmeRex.scs");
                 // Existing files are never overwritten; the name moves to a versioned form and
                 // then to a timestamped one.
-                if (File.Exists(target)) target = Path.Combine(downloads, "PackMultiplayerZenmeRex_1.0.scs");
-                if (File.Exists(target)) target = Path.Combine(downloads, "PackMultiplayerZenmeRex_1.0_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".scs");
+                if (File.Exists(target)) target = Path.Combine(Downloads, "PackMultiplayerZenmeRex_1.0.scs");
+                if (File.Exists(target)) target = Path.Combine(Downloads, "PackMultiplayerZenmeRex_1.0_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".scs");
                 // Bytes go to a uniquely named .part file first, so a failed or rejected download
                 // never leaves a partial file under the visible pack name.
-                temp = Path.Combine(downloads, ".vmguard-mp-" + Guid.NewGuid().ToString("N") + ".part");
+                temp = Path.Combine(Downloads, ".vmguard-mp-" + Guid.NewGuid().ToString("N") + ".part");
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 // CreateNew fails rather than overwriting if the temp name already exists.
                 await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 131072, FileOptions.Asynchronous))
@@ -568,7 +567,7 @@ namespace VMGuardLauncher
 
         private static bool IsIncompleteCollisionRelease(Vm3OwnedPackage pkg) =>
             pkg != null && pkg.ProductId == "vm_collision" && pkg.Game == "ETS2" &&
-            pkg.ArtifactId == "highline_collision_20261011";
+            pkg.ArtifactId == Vm3CollisionBundlePolicy.OldHighline;
 
         private bool CanPrepareModernPackage(Vm3OwnedPackage pkg)
         {

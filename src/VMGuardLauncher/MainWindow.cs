@@ -186,7 +186,7 @@ namespace VMGuardLauncher
         /// Cents become dollars in fixed en-US formatting, independent of the machine's culture.
         /// For example, 12990 gives "US$ 129.90" and 123456 gives "US$ 1,234.56".
         /// </summary>
-        private static string BlackFridayMoney(int cents) => "US$ " + ((decimal)cents / 100m).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
+        private static string BlackFridayMoney(int cents) => "US$ " + (cents / 100m).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
 
         private void UpdateBlackFridayCountdown()
         {

@@ -13,7 +13,7 @@ internal sealed class WorkerProtectedSessionController(string game) : IDisposabl
     /// <summary>
     /// The game's process once it has started; null before.
     /// </summary>
-    internal Process? Ets2Process { get; private set; }
+    internal Process? GameProcess { get; private set; }
 
     /// <summary>
     /// The name the game sees for a protected package in its mod folder: "zz_vm3_" plus the
@@ -29,14 +29,14 @@ internal sealed class WorkerProtectedSessionController(string game) : IDisposabl
     internal async Task WaitForGameExitAsync()
     {
         string name = Path.GetFileNameWithoutExtension(BriteRen.VmGameRouting.BinaryName(Game));
-        for (var deadline = DateTime.UtcNow.AddMinutes(3); Ets2Process is null && DateTime.UtcNow < deadline; await Task.Delay(1000))
+        for (var deadline = DateTime.UtcNow.AddMinutes(3); GameProcess is null && DateTime.UtcNow < deadline; await Task.Delay(1000))
         {
             var found = Process.GetProcessesByName(name);
-            Ets2Process = found.FirstOrDefault();
+            GameProcess = found.FirstOrDefault();
             foreach (var other in found.Skip(1)) other.Dispose();
         }
-        if (Ets2Process is not null) await Ets2Process.WaitForExitAsync();
+        if (GameProcess is not null) await GameProcess.WaitForExitAsync();
     }
 
-    public void Dispose() => Ets2Process?.Dispose();
+    public void Dispose() => GameProcess?.Dispose();
 }
