@@ -67,10 +67,10 @@ internal static class Vm3CompanyBundle
         // Vm3SiderCompanyAddon.IsFr matches, a third size and hash apply, and the artifact id
         // picks the endpoint.
         var fr = item is not null && IsFr(item);
-        var frGerman = item is not null && Vm3SiderCompanyAddon.IsFr(item);
-        var expectedSize = fr ? FrSize : frGerman ? 4_696_578L : Size;
-        var expectedHash = fr ? FrHash : frGerman ? "E0A0A7119A49FD395476D6D09CAAA9CA38946C6F9D13333E6B3A2262FD0A8499" : Hash;
-        var endpoint = fr || frGerman ? "/api/vmod3/fr-company/" + item!.ArtifactId : "/api/vmod3/company-bau/ets2";
+        var siderFr = item is not null && Vm3SiderCompanyAddon.IsFr(item);
+        var expectedSize = fr ? FrSize : siderFr ? Vm3SiderCompanyAddon.FrBytes : Size;
+        var expectedHash = fr ? FrHash : siderFr ? Vm3SiderCompanyAddon.FrSha : Hash;
+        var endpoint = fr || siderFr ? "/api/vmod3/fr-company/" + item!.ArtifactId : "/api/vmod3/company-bau/ets2";
         using var request = Vm3ProtectedDelivery.RequestV2(HttpMethod.Get, endpoint, token, deviceId);
         using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new UnauthorizedAccessException("VMG_COMPANY_PURCHASE_REQUIRED");

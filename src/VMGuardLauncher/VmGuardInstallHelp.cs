@@ -68,7 +68,7 @@ internal static class VmGuardInstallHelp
             _ when ex is InvalidDataException => "DATA_INVALID",
             _ when ex is DirectoryNotFoundException => "DIRECTORY_NOT_FOUND",
             _ when ex is FileNotFoundException => "FILE_NOT_FOUND",
-            _ when ex is IOException io2 => VmGuardNativeFileRecovery.Code(io2, stage),
+            _ when ex is IOException io => VmGuardNativeFileRecovery.Code(io, stage),
             _ when ex is InvalidOperationException => "INVALID_OPERATION",
             _ => "UNEXPECTED_FAILURE"
         };

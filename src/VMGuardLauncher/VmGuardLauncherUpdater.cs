@@ -207,14 +207,14 @@ ZGLJ6UB7MhH1/ZyJpmQhhVuiLGX2UCXLjFzQuKTqLoYLAgMBAAE=
             throw new UnauthorizedAccessException("VM_GUARD_UPDATE_URL_NOT_TRUSTED");
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenmeRex");
         if (!Directory.Exists(root)) Directory.CreateDirectory(root);
-        var appRoot = Path.Combine(root, "VMGuardLauncher", "updates");
-        var vendorRoot = Path.Combine(root, "VMGuardLauncher");
-        if (!Directory.Exists(vendorRoot))
-            Directory.CreateDirectory(vendorRoot);
-        EnsureSafeUpdatePath(root, vendorRoot);
-        EnsureSafeUpdatePath(vendorRoot, appRoot);
-        var temp = Path.Combine(appRoot, Guid.NewGuid().ToString("N") + ".partial");
-        var final = Path.Combine(appRoot, update.FileName);
+        var updatesRoot = Path.Combine(root, "VMGuardLauncher", "updates");
+        var appRoot = Path.Combine(root, "VMGuardLauncher");
+        if (!Directory.Exists(appRoot))
+            Directory.CreateDirectory(appRoot);
+        EnsureSafeUpdatePath(root, appRoot);
+        EnsureSafeUpdatePath(appRoot, updatesRoot);
+        var temp = Path.Combine(updatesRoot, Guid.NewGuid().ToString("N") + ".partial");
+        var final = Path.Combine(updatesRoot, update.FileName);
         // A cached installer with matching size and hash is reused without downloading.
         if (File.Exists(final))
         {
@@ -225,7 +225,7 @@ ZGLJ6UB7MhH1/ZyJpmQhhVuiLGX2UCXLjFzQuKTqLoYLAgMBAAE=
                 Convert.ToHexString(SHA256.HashData(fileStream)) == update.Sha256)
                 return final;
         }
-        var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(appRoot))!);
+        var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(updatesRoot))!);
         // Requires the setup size plus 128 MiB of headroom on the drive holding the cache.
         if (drive.AvailableFreeSpace < update.Size + 128L * 1024 * 1024)
             throw new IOException("VM_GUARD_UPDATE_NOT_ENOUGH_SPACE");

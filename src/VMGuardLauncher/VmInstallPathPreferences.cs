@@ -169,10 +169,9 @@ internal static class VmInstallPathPreferences
                 : selection;
             if (!Path.GetFileName(binFolder).Equals("win_x64", StringComparison.OrdinalIgnoreCase))
                 return false;
-            var common = Path.GetDirectoryName(binFolder);
-            // Two levels up from win_x64 (bin, then the game root). The variable named common
-            // actually holds the bin folder.
-            var root = common is null ? null : Path.GetDirectoryName(common);
+            var bin = Path.GetDirectoryName(binFolder);
+            // Two levels up from win_x64 (bin, then the game root).
+            var root = bin is null ? null : Path.GetDirectoryName(bin);
             if (root is null || !IsValidSteamRoot(game, root))
                 return false;
             var sibling = Path.Combine(root, "bin", "win_x64");

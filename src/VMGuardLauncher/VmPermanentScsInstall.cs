@@ -36,10 +36,10 @@ internal static class VmPermanentScsInstall
         // The last path segment must be "mod" in any casing, which blocks an override that points
         // somewhere else.
         if (!Path.GetFileName(dir).Equals("mod", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("VMG_PERMANENT_MOD_PATH_INVALID");
-        string game = Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("VMG_PERMANENT_GAME_HOME_MISSING");
+        string gameHome = Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("VMG_PERMANENT_GAME_HOME_MISSING");
         // The parent game folder must exist, must not be a reparse point, and must pass the
         // per-game mod folder check.
-        if (!Directory.Exists(game) || (File.GetAttributes(game) & FileAttributes.ReparsePoint) != 0 || !VmInstallPathPreferences.IsValidModFolder(item.Game, dir)) throw new DirectoryNotFoundException("VMG_PERMANENT_ORIGINAL_GAME_HOME_NOT_FOUND");
+        if (!Directory.Exists(gameHome) || (File.GetAttributes(gameHome) & FileAttributes.ReparsePoint) != 0 || !VmInstallPathPreferences.IsValidModFolder(item.Game, dir)) throw new DirectoryNotFoundException("VMG_PERMANENT_ORIGINAL_GAME_HOME_NOT_FOUND");
         if (Directory.Exists(dir)) { if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) throw new IOException("VMG_PERMANENT_MOD_FOLDER_REDIRECTED"); }
         else if (File.Exists(dir)) throw new IOException("VMG_PERMANENT_MOD_FOLDER_OCCUPIED");
         return Path.Combine(dir, Name(item));

@@ -269,7 +269,7 @@ internal static partial class VmSteamNativeHeadless
         Vm3OwnedPackage[] offered = owned.Where(x => x.Game == game && Vm3SelectedScsInstall.Eligible(x) && Vm3ProtectionReview.ValidRelease(x)).ToArray();
         // Runtimes are repaired for both staged and offered products before any per-item runtime
         // assertion.
-        RepairMissingAuthorizedRuntimes(game, exe, selected.Select(p => p.ProductId).Concat(offered.Select(er => er.ProductId)));
+        RepairMissingAuthorizedRuntimes(game, exe, selected.Select(p => p.ProductId).Concat(offered.Select(p => p.ProductId)));
         foreach (var item in offered)
         {
             if (Vm3ActualInstallReceipt.IsInstalledLocal(item, exe)) continue;
