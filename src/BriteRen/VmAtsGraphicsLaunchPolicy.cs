@@ -125,9 +125,9 @@ internal static class VmAtsGraphicsLaunchPolicy
                 return false;
             }
             var parent = System.IO.Path.GetDirectoryName(folder)!;
-            var bin = System.IO.Path.GetDirectoryName(parent);
+            var gameRoot = System.IO.Path.GetDirectoryName(parent);
             if (!string.Equals(System.IO.Path.GetFileName(parent), "bin", StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(System.IO.Path.GetFileName(bin), "American Truck Simulator", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(System.IO.Path.GetFileName(gameRoot), "American Truck Simulator", StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(System.IO.Path.GetFileName(executable), Binary, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
